@@ -23,9 +23,7 @@ namespace HomeLibrary.Security
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)
                 {
-                     // Each byte is XORed with its index before hex formatting, so the result
-                     // differs from a plain MD5 hex string.
-                     sb.Append((retVal[i]^i).ToString("x2"));
+                     sb.Append(retVal[i].ToString("x2"));
                  }
                 return sb.ToString();
             }
