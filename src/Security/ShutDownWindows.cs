@@ -51,6 +51,9 @@ namespace HomeLibrary.Security
         [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
         internal static extern bool ExitWindowsEx(int DoFlag, int rea);
 
+        [DllImport("kernel32.dll", ExactSpelling = true)]
+        internal static extern bool CloseHandle(IntPtr handle);
+
         /// <summary>
         /// 执行关机的内存方法
         /// </summary>
@@ -71,6 +74,7 @@ namespace HomeLibrary.Security
             // The results of these calls are not checked, so a failure at any step goes unnoticed.
             ok = AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
             ok = ExitWindowsEx(DoFlag, 0);
+            CloseHandle(htok);
 
         }
 

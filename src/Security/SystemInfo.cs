@@ -47,7 +47,7 @@ namespace HomeLibrary.Security
         public string DiskDriveInfo = "";
         /// <summary>
         /// All three queries run in the constructor through WMI, so creating the object can be slow
-        /// and throws if a queried property is null.
+        /// and throws if a queried property other than the disk's Signature is null.
         /// </summary>
         public SystemInfo()
         {
@@ -142,7 +142,7 @@ namespace HomeLibrary.Security
                 {
                     strCpuInfo = mo["Model"].ToString();
                     strCpuInfo += mo["InterfaceType"].ToString();
-                    strCpuInfo += mo["Signature"].ToString();
+                    strCpuInfo += Convert.ToString(mo["Signature"]);
                     strCpuInfo += mo["Size"].ToString();
 
                      break;

@@ -171,7 +171,7 @@ namespace HomeLibrary.ShareMemory
                         return 1;
                     //将文件映射对象映射到进程的地址空间
                     m_pwData = MapViewOfFile(m_hSharedMemoryFile,
-                                       FILE_MAP_WRITE, 0, 0, (uint)longSize);
+                                       FILE_MAP_WRITE, 0, 0, 0);
                     //如果映射失败，则文件映射对象被关闭，返回2.
                     if (m_pwData == IntPtr.Zero)
                     {
@@ -228,10 +228,16 @@ namespace HomeLibrary.ShareMemory
             if (m_ok)
             {
                 mutex.WaitOne();
-                // The structure must fit in the mapped size; true frees the old contents first,
-                // which requires the block to hold a valid structure of that type.
-                Marshal.StructureToPtr(struncture, m_pwData, true);
-                mutex.ReleaseMutex();
+                try
+                {
+                    // The structure must fit in the mapped size; true frees the old contents first,
+                    // which requires the block to hold a valid structure of that type.
+                    Marshal.StructureToPtr(struncture, m_pwData, true);
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
+                }
             }
         }
 
@@ -241,9 +247,14 @@ namespace HomeLibrary.ShareMemory
             if (m_ok)
             {
                 mutex.WaitOne();
-                Object obj = Marshal.PtrToStructure(m_pwData, struncture.GetType());
-                mutex.ReleaseMutex();
-                return obj;
+                try
+                {
+                    return Marshal.PtrToStructure(m_pwData, struncture.GetType());
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
+                }
             }
             return null;
         }

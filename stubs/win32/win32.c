@@ -12,6 +12,7 @@
 #include <sys/stat.h>
 #include <unistd.h>
 
+/* A handle: a file mapping, or (fd -1) a process token. */
 struct mapping { int fd; size_t size; };
 struct view { void *address; size_t length; struct view *next; };
 static struct view *views;
@@ -82,7 +83,8 @@ int CloseHandle(void *handle)
     struct mapping *m = handle;
     if (m == NULL)
         return 0;
-    close(m->fd);
+    if (m->fd >= 0)
+        close(m->fd);
     free(m);
     return 1;
 }
@@ -94,7 +96,9 @@ void *GetCurrentProcess(void)
 
 int OpenProcessToken(void *process, int desiredAccess, void **token)
 {
-    *token = (void *)(intptr_t)1;
+    struct mapping *m = calloc(1, sizeof *m);
+    m->fd = -1;
+    *token = m;
     return 1;
 }
 

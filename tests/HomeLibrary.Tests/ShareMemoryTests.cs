@@ -92,6 +92,24 @@ namespace HomeLibrary.Tests
         }
 
         [Fact]
+        public void BlockCallsThatCannotMarshalStillReleaseTheMutex()
+        {
+            bool MutexIsFree()
+            {
+                bool free = false;
+                Thread other = new Thread(() => { free = mutex.WaitOne(0); if (free) mutex.ReleaseMutex(); });
+                other.Start();
+                other.Join();
+                return free;
+            }
+
+            Assert.ThrowsAny<Exception>(() => first.ObjectToShareMemory("text"));
+            Assert.True(MutexIsFree());
+            Assert.ThrowsAny<Exception>(() => second.ShareMemoryToObject("text"));
+            Assert.True(MutexIsFree());
+        }
+
+        [Fact]
         public void CreateMutexOpensTheExistingMutexOfThatName()
         {
             using (Mutex existing = new Mutex(true, name + "Mutex"))

@@ -43,6 +43,15 @@ namespace HomeLibrary.Tests
         }
 
         [Fact]
+        public void DiskWithoutSignatureStillGivesAnIdentity()
+        {
+            // A GPT disk has no Signature.
+            Write("Win32_DiskDrive", "Model=Disk One\nInterfaceType=SCSI\nSize=500105249280");
+
+            Assert.Equal("DiskOneSCSI500105249280WD99", new SystemInfo().DiskDriveInfo);
+        }
+
+        [Fact]
         public void HardInfoListsTheFirstInstanceAndRefusesOtherKeys()
         {
             SystemInfo info = new SystemInfo();
