@@ -14,7 +14,7 @@ namespace HomeLibrary.Json
     public class stringJson
     {
         public Dictionary<string, byte[]> mDictionary;
-        private int flag = 0xAA11;//消息协议标志
+        private int flag = Type.SmartHomeChannel.SHFLAG;//消息协议标志
         //构造函数
         public stringJson()
         {
@@ -164,13 +164,13 @@ namespace HomeLibrary.Json
             BinaryWriter W = new BinaryWriter(stream, Encoding.UTF8);
             W.Write(flag);
             // Placeholder for the total length, patched once every entry has been written.
-            W.Write((int)0);
-            W.Write((int)mDictionary.Count);
+            W.Write(0);
+            W.Write(mDictionary.Count);
             foreach (string item in mDictionary.Keys)
             {
                 W.Write(item);
                 byte[] buff = mDictionary[item];
-                W.Write((int)buff.Length);
+                W.Write(buff.Length);
                 // Written to the stream directly, past the writer; safe only because BinaryWriter
                 // flushes before each call and no buffering sits between them.
                 stream.Write(buff, 0, buff.Length);
