@@ -89,7 +89,7 @@ namespace HomeLibrary.Security
         }
         public string GetBoardBIOSInfo()
         {
-            string strCpuInfo = string.Empty;
+            string strBoardInfo = string.Empty;
             ManagementObjectSearcher searcher;
             searcher = new ManagementObjectSearcher("select * From Win32_BIOS");
             ManagementObjectCollection col = searcher.Get();
@@ -99,9 +99,9 @@ namespace HomeLibrary.Security
                 foreach (ManagementObject mo in col)
                 {
 
-                    strCpuInfo = mo["Manufacturer"].ToString();
-                    strCpuInfo += mo["SerialNumber"].ToString();
-                    strCpuInfo += mo["ReleaseDate"].ToString();
+                    strBoardInfo = mo["Manufacturer"].ToString();
+                    strBoardInfo += mo["SerialNumber"].ToString();
+                    strBoardInfo += mo["ReleaseDate"].ToString();
                     break;//循环一次表示主板 一个也够了
                 }
             }
@@ -112,25 +112,25 @@ namespace HomeLibrary.Security
             {
                 foreach (ManagementObject mo in col)
                 {
-                    strCpuInfo += mo["Product"].ToString();
-                    strCpuInfo += mo["SerialNumber"].ToString();
+                    strBoardInfo += mo["Product"].ToString();
+                    strBoardInfo += mo["SerialNumber"].ToString();
                     break;
                 }
             }
 
             string NewString = "";
-            for (int i = 0; i < strCpuInfo.Length; i++)
+            for (int i = 0; i < strBoardInfo.Length; i++)
             {
-                if (strCpuInfo[i] != ' ')
+                if (strBoardInfo[i] != ' ')
                 {
-                    NewString += strCpuInfo[i];
+                    NewString += strBoardInfo[i];
                 }
             }
             return NewString;
         }
         public string GetDiskDriveInfo()
         {
-            string strCpuInfo = string.Empty;
+            string strDiskInfo = string.Empty;
             ManagementObjectSearcher searcher;
             searcher = new ManagementObjectSearcher("select * From Win32_DiskDrive");
             ManagementObjectCollection col = searcher.Get();
@@ -140,10 +140,10 @@ namespace HomeLibrary.Security
             {
                 foreach (ManagementObject mo in col)
                 {
-                    strCpuInfo = mo["Model"].ToString();
-                    strCpuInfo += mo["InterfaceType"].ToString();
-                    strCpuInfo += Convert.ToString(mo["Signature"]);
-                    strCpuInfo += mo["Size"].ToString();
+                    strDiskInfo = mo["Model"].ToString();
+                    strDiskInfo += mo["InterfaceType"].ToString();
+                    strDiskInfo += Convert.ToString(mo["Signature"]);
+                    strDiskInfo += mo["Size"].ToString();
 
                      break;
                 }
@@ -155,16 +155,16 @@ namespace HomeLibrary.Security
             {
                 foreach (ManagementObject mo in col)
                 {
-                    strCpuInfo += mo["SerialNumber"].ToString();
+                    strDiskInfo += mo["SerialNumber"].ToString();
                      break;
                 }
             }
             string NewString = "";
-            for (int i = 0; i < strCpuInfo.Length; i++)
+            for (int i = 0; i < strDiskInfo.Length; i++)
             {
-                if (strCpuInfo[i] != ' ')
+                if (strDiskInfo[i] != ' ')
                 {
-                    NewString += strCpuInfo[i];
+                    NewString += strDiskInfo[i];
                 }
             }
             return NewString;
@@ -177,11 +177,11 @@ namespace HomeLibrary.Security
         /// <returns></returns>
         public string GetHardInfo(string Key)
         {
-            string strCpuInfo = "\r\n" + Key + ":\r\n";
+            string strHardInfo = "\r\n" + Key + ":\r\n";
             // Key goes straight into the WQL text, so it is limited to letters, digits and
             // underscores.
             if (string.IsNullOrEmpty(Key) || !System.Text.RegularExpressions.Regex.IsMatch(Key, "^[A-Za-z0-9_]+$"))
-                return strCpuInfo;
+                return strHardInfo;
             ManagementObjectSearcher searcher;
             searcher = new ManagementObjectSearcher("select * From " + Key);
 
@@ -191,16 +191,16 @@ namespace HomeLibrary.Security
                 foreach (ManagementObject mo in col)
                 {
                     if (mo == null) break;
-                    foreach (PropertyData proyDate in mo.Properties)
+                    foreach (PropertyData propData in mo.Properties)
                     {
-                        if (proyDate.Value != null && proyDate.Name != "")
-                            strCpuInfo += proyDate.Name + ":" + proyDate.Value + "\r\n";
+                        if (propData.Value != null && propData.Name != "")
+                            strHardInfo += propData.Name + ":" + propData.Value + "\r\n";
                     }
                     // Only the first instance of the class is listed.
                     break;//去一次
                 }
             }
-            return strCpuInfo;
+            return strHardInfo;
         }
     }
 }
