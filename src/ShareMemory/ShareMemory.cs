@@ -392,10 +392,9 @@ namespace HomeLibrary.ShareMemory
         //创建Mutex，如果Mutex已存在则打开
         public   static bool CreateMutex(string mutexName, ref System.Threading.Mutex mutex)
         {
-            // NotCreatedNew is true when the mutex does not exist yet and must be created here.
-            bool NotCreatedNew = false;
+            bool DoesNotExist = false;
             bool NotAllowUser = false;
-            bool NotSynchronized = false;
+            bool CreatedNew = false;
 
             try
             {
@@ -403,14 +402,14 @@ namespace HomeLibrary.ShareMemory
             }
             catch (WaitHandleCannotBeOpenedException)
             {
-                NotCreatedNew = true;
+                DoesNotExist = true;
             }
             catch (UnauthorizedAccessException)
             {
                 NotAllowUser = true;
             }
 
-            if (NotCreatedNew)
+            if (DoesNotExist)
             {
                 string user = Environment.UserDomainName + "\\"
                               + Environment.UserName;
@@ -433,10 +432,10 @@ namespace HomeLibrary.ShareMemory
                 mSec.AddAccessRule(ruleAllow);
                 //创建mutex, 通过上面设定的传入
                 //true代表希望获取互斥体初始所有权
-                mutex = new  Mutex(true, mutexName, out NotSynchronized, mSec);
+                mutex = new  Mutex(true, mutexName, out CreatedNew, mSec);
 
                 // False when another process created the mutex between the open and the create.
-                if (!NotSynchronized)
+                if (!CreatedNew)
                 {
                     return false;
                 }
